@@ -62,6 +62,16 @@ namespace HSTattooPatch.Tests
         {
             LayOut(Data32, Data64);
             string output = RunPatcher();
+            // x, y, then the scale and offset that the patched method sets on a 512 tattoo
+            // whose own canvas is 512.
+            float[][] rows =
+            {
+                new[] { 10500f, 10300f, 4f, 4f, -0.9765625f, -2.4140625f },
+                new[] { 20500f, 21000f, 8f, 8f, -0.9765625f, -5.046875f },
+                new[] { 500f, 300f, 1f, 1f, -0.9765625f, 0.5859375f },
+                new[] { 10500f, 300f, 1f, 1f, -20.5078125f, 0.5859375f },
+                new[] { 20500f, 10300f, 1f, 1f, -40.0390625f, 20.1171875f },
+            };
 
             foreach (string data in new[] { Data32, Data64 })
             {
@@ -69,16 +79,6 @@ namespace HSTattooPatch.Tests
                 Type type = Assembly.Load(File.ReadAllBytes(Dll(data))).GetType("CharaShapeCustomBase");
                 object instance = Activator.CreateInstance(type);
                 MethodInfo method = type.GetMethod("SetTattooOffsetAndTiling");
-                // x, y, then the scale and offset that the patched method sets on a 512 tattoo
-                // whose own canvas is 512.
-                float[][] rows =
-                {
-                    new[] { 10500f, 10300f, 4f, 4f, -0.9765625f, -2.4140625f },
-                    new[] { 20500f, 21000f, 8f, 8f, -0.9765625f, -5.046875f },
-                    new[] { 500f, 300f, 1f, 1f, -0.9765625f, 0.5859375f },
-                    new[] { 10500f, 300f, 1f, 1f, -20.5078125f, 0.5859375f },
-                    new[] { 20500f, 10300f, 1f, 1f, -40.0390625f, 20.1171875f },
-                };
                 foreach (float[] row in rows)
                 {
                     var material = new Material();
