@@ -47,10 +47,10 @@ namespace HSTattooPatch
                 MethodDefinition u2c = (from x in (from x in unity.Types where x.Name == "Vector2" select x).First().Methods where x.Name == ".ctor" select x).First();
                 MethodReference vectorctor = asm.MainModule.Import(u2c);
 
-                var utypes = (from x in unity.Types where x.Name == "Material" select x).First().Methods;
-                MethodDefinition mtofs = (from x in utypes where x.Name == "SetTextureOffset" select x).First();
+                var materialMethods = (from x in unity.Types where x.Name == "Material" select x).First().Methods;
+                MethodDefinition mtofs = (from x in materialMethods where x.Name == "SetTextureOffset" select x).First();
                 MethodReference funcofs = asm.MainModule.Import(mtofs);
-                MethodDefinition mtslt = (from x in utypes where x.Name == "SetTextureScale" select x).First();
+                MethodDefinition mtslt = (from x in materialMethods where x.Name == "SetTextureScale" select x).First();
                 MethodReference funcslt = asm.MainModule.Import(mtslt);
 
                 // Each branch is first created pointing at newInsns[0] because its real target
