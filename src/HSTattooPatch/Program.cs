@@ -16,13 +16,13 @@ namespace HSTattooPatch
         /// Rewrites the managed assembly under the given data folder, in place. Any failure is
         /// printed and the next folder is still attempted.
         /// </summary>
-        protected static void Patch(string bit)
+        protected static void Patch(string dataFolder)
         {
             try
             {
                 // The folder name is appended with no separator, so the argument must begin with a
                 // backslash.
-                string lib = Environment.CurrentDirectory + bit + @"\Managed\";
+                string lib = Environment.CurrentDirectory + dataFolder + @"\Managed\";
                 string asmLocation = lib + "Assembly-CSharp.dll";
                 Console.WriteLine("Patching " + asmLocation);
                 var resolver = new DefaultAssemblyResolver();
