@@ -44,14 +44,11 @@ namespace HSTattooPatch
                     return;
 
                 var unity = resolver.Resolve("UnityEngine").MainModule;
-                MethodDefinition u2c = (from x in (from x in unity.Types where x.Name == "Vector2" select x).First().Methods where x.Name == ".ctor" select x).First();
-                MethodReference vectorctor = asm.MainModule.Import(u2c);
+                MethodReference vectorctor = asm.MainModule.Import((from x in (from x in unity.Types where x.Name == "Vector2" select x).First().Methods where x.Name == ".ctor" select x).First());
 
                 var materialMethods = (from x in unity.Types where x.Name == "Material" select x).First().Methods;
-                MethodDefinition mtofs = (from x in materialMethods where x.Name == "SetTextureOffset" select x).First();
-                MethodReference funcofs = asm.MainModule.Import(mtofs);
-                MethodDefinition mtslt = (from x in materialMethods where x.Name == "SetTextureScale" select x).First();
-                MethodReference funcslt = asm.MainModule.Import(mtslt);
+                MethodReference funcofs = asm.MainModule.Import((from x in materialMethods where x.Name == "SetTextureOffset" select x).First());
+                MethodReference funcslt = asm.MainModule.Import((from x in materialMethods where x.Name == "SetTextureScale" select x).First());
 
                 // Each branch is first created pointing at newInsns[0] because its real target
                 // does not exist yet. The operands are fixed after the list is built.
