@@ -47,8 +47,8 @@ namespace HSTattooPatch
                 MethodReference vectorctor = asm.MainModule.Import((from x in (from x in unity.Types where x.Name == "Vector2" select x).First().Methods where x.Name == ".ctor" select x).First());
 
                 var materialMethods = (from x in unity.Types where x.Name == "Material" select x).First().Methods;
-                MethodReference funcofs = asm.MainModule.Import((from x in materialMethods where x.Name == "SetTextureOffset" select x).First());
-                MethodReference funcslt = asm.MainModule.Import((from x in materialMethods where x.Name == "SetTextureScale" select x).First());
+                MethodReference setTextureOffset = asm.MainModule.Import((from x in materialMethods where x.Name == "SetTextureOffset" select x).First());
+                MethodReference setTextureScale = asm.MainModule.Import((from x in materialMethods where x.Name == "SetTextureScale" select x).First());
 
                 // Each branch is first created pointing at newInsns[0] because its real target
                 // does not exist yet. The operands are fixed after the list is built.
@@ -154,13 +154,13 @@ namespace HSTattooPatch
                 newInsns.Add(Instruction.Create(OpCodes.Ldloc_2));
                 newInsns.Add(Instruction.Create(OpCodes.Ldloc_3));
                 newInsns.Add(Instruction.Create(OpCodes.Newobj, vectorctor));
-                newInsns.Add(Instruction.Create(OpCodes.Callvirt, funcofs));
+                newInsns.Add(Instruction.Create(OpCodes.Callvirt, setTextureOffset));
                 newInsns.Add(Instruction.Create(OpCodes.Ldarg_1));
                 newInsns.Add(Instruction.Create(OpCodes.Ldarg_2));
                 newInsns.Add(Instruction.Create(OpCodes.Ldloc_0));
                 newInsns.Add(Instruction.Create(OpCodes.Ldloc_1));
                 newInsns.Add(Instruction.Create(OpCodes.Newobj, vectorctor));
-                newInsns.Add(Instruction.Create(OpCodes.Callvirt, funcslt));
+                newInsns.Add(Instruction.Create(OpCodes.Callvirt, setTextureScale));
                 newInsns.Add(Instruction.Create(OpCodes.Ret));
 
                 // Indices 25 and 43 are the tier 2 test and the shared computation. Inserting or
